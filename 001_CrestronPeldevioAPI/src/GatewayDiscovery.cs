@@ -4,6 +4,7 @@ using System;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.CrestronSockets;
 using System.Linq;
+using System.Net;
 
 namespace Crestron.PeldevioAPI
 {
@@ -193,8 +194,8 @@ namespace Crestron.PeldevioAPI
         }
 
         /// <summary>
-        /// Builds a single-question DNS query; each label is prefixed by its length, e.g. 0x0f for
-        /// the 15 characters of "peldevio-gateway-ds", and the name ends with a zero byte.
+        /// Builds a single-question DNS query; each label is prefixed by its length, e.g. 0x13 for
+        /// the 19 characters of "peldevio-gateway-ds", and the name ends with a zero byte.
         /// </summary>
         public byte[] GetMulticastQuery(GATEWAY_TYPE gatewayType)
         {
@@ -209,11 +210,11 @@ namespace Crestron.PeldevioAPI
             };
             byte[] service;
             if (gatewayType == GATEWAY_TYPE.ON_DEVICE)
-                service = this.Combine(new byte[] { 0x0f }, System.Text.Encoding.ASCII.GetBytes("peldevio-gateway-ds"), new byte[] { 0x05 }, System.Text.Encoding.ASCII.GetBytes("local"), new byte[] { 0x00 });
+                service = this.Combine(new byte[] { 0x13 }, System.Text.Encoding.ASCII.GetBytes("peldevio-gateway-ds"), new byte[] { 0x05 }, System.Text.Encoding.ASCII.GetBytes("local"), new byte[] { 0x00 });
             else if (gatewayType == GATEWAY_TYPE.KAZOO_SERVER)
-                service = this.Combine(new byte[] { 0x0c }, System.Text.Encoding.ASCII.GetBytes("peldevio-gateway"), new byte[] { 0x05 }, System.Text.Encoding.ASCII.GetBytes("local"), new byte[] { 0x00 });
+                service = this.Combine(new byte[] { 0x10 }, System.Text.Encoding.ASCII.GetBytes("peldevio-gateway"), new byte[] { 0x05 }, System.Text.Encoding.ASCII.GetBytes("local"), new byte[] { 0x00 });
             else if (gatewayType == GATEWAY_TYPE.ANY)
-                service = this.Combine(new byte[] { 0x0c }, System.Text.Encoding.ASCII.GetBytes("gateway-peldevio"), new byte[] { 0x05 }, System.Text.Encoding.ASCII.GetBytes("local"), new byte[] { 0x00 });
+                service = this.Combine(new byte[] { 0x10 }, System.Text.Encoding.ASCII.GetBytes("gateway-peldevio"), new byte[] { 0x05 }, System.Text.Encoding.ASCII.GetBytes("local"), new byte[] { 0x00 });
             else
                 throw new System.Exception("Unknown gateway type");
             byte[] questionType = new byte[] { 0x00, 0x00 };

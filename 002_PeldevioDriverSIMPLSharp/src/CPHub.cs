@@ -1165,6 +1165,7 @@ namespace PeldevioDriverSIMPLSharp
             }
             public static void SetItemFavouriteStatus(string cpId, bool favouriteStatus)
             {
+                TidalModules[cpId].ActiveActionItem.FavouriteStatus = favouriteStatus;
                 TidalModules[cpId].SetActionsFavouriteStatus(favouriteStatus);
             }
         }
@@ -1650,7 +1651,7 @@ namespace PeldevioDriverSIMPLSharp
 				return TidalModules[cpId].CollectionList != null;
 			}
 			/// <summary>
-			/// Replace-by-index into CollectionList. Rows are tagged "collection.list" as their
+			/// Replace-by-index into CollectionList. Rows are tagged "collection.listitem" as their
 			/// source.
 			/// </summary>
 			public static void SetListItem(string cpId, string id, string @class, string name, string artist, string album, string artworkUri, bool favouriteStatus, int itemIndex)
@@ -1668,7 +1669,7 @@ namespace PeldevioDriverSIMPLSharp
 					Album = album,
 					ArtworkUri = artworkUri,
 					FavouriteStatus = favouriteStatus,
-					Source = "collection.list",
+					Source = "collection.listitem",
 					Index = itemIndex
 				});
 				TidalCollection.SetItemLine1(cpId, name, itemIndex);

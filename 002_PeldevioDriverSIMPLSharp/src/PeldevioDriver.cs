@@ -11,21 +11,6 @@ using System.Threading.Tasks;
 
 namespace PeldevioDriverSIMPLSharp
 {
-    /// <summary>
-    /// Error codes raised to ErrorOccurred; each maps to a header text shown on every panel before
-    /// the one-minute automatic re-enable.
-    /// </summary>
-    public enum DRIVER_ERROR_CODES
-    {
-        INCORRECT_GATEWAY_VERSION_ERROR,
-        DISCOVERY_FAILED_ERROR,
-        MAX_ROOMS_EXCEEDED_ERROR,
-        GATEWAY_CONNECTION_FAILED_ERROR,
-        LOADING_TOPOLOGY_FAILED_ERROR,
-        GATEWAY_DISCONNECTED_ERROR,
-        STARTUP_FAILED_ERROR
-    }
-
     public partial class PeldevioDriver
     {
         /// <summary>
@@ -1203,7 +1188,7 @@ namespace PeldevioDriverSIMPLSharp
 
                     if (CPHub.Airable.IsActive(cpId))
                     {
-                        airableService.Disable(cpId);
+                        airableService.Reset(cpId);
                     }
                 }
             }
@@ -1229,7 +1214,7 @@ namespace PeldevioDriverSIMPLSharp
 
                     if (CPHub.Tidal.IsActive(cpId))
                     {
-                        tidalService.Disable(cpId);
+                        tidalService.Reset(cpId);
                     }
                 }
             }
@@ -2486,7 +2471,7 @@ namespace PeldevioDriverSIMPLSharp
 
                 var result = gwDiscovery.Begin(paramIP, paramPort, GATEWAY_TYPE.ANY);
 
-                if (result == DISCOVERY_RESULT_CODES.SUCCESS)
+                if (result == DISCOVERY_RESULT_CODES.DISCOVERY_SUCCESS)
                 {
                     Tools.log?.Print("Discovery successful");
                     gwDiscovery.Stop();
@@ -2496,7 +2481,7 @@ namespace PeldevioDriverSIMPLSharp
                     gatewayIP = gwDiscovery.GatewayIP;
                     gwClient.Connect(gatewayIP, gwDiscovery.GatewayPort, gwDiscovery.OnDevice);
                 }
-                else if (result == DISCOVERY_RESULT_CODES.CANCELLED)
+                else if (result == DISCOVERY_RESULT_CODES.DISCOVERY_CANCELLED)
                 {
                     Tools.log?.Print("Discovery cancelled - error response: " + result.ToString());
                 }

@@ -337,6 +337,7 @@ namespace PeldevioDriverSIMPLSharp
                     break;
 
                 case "search.listitem":
+                case "search.listcollection":
                     CPHub.TidalSearch.SetListItemFavouriteStatus(cpId, index, newFavourite.Value);
                     break;
             }
@@ -598,8 +599,7 @@ namespace PeldevioDriverSIMPLSharp
             // container is browsed again from page 0.
             if (TabClasses.ContainsKey(prevContainer.Class))
             {
-                // Reset here also clears the selected room and marks the service inactive.
-                Reset(cpId);
+                CPHub.TidalBrowse.Reset(cpId);
                 CPHub.TidalBrowse.SetActiveTabName(cpId, prevContainer.Name);
                 var tag = CPHub.Tidal.GetBrowseTag(cpId);
                 var session = Tools.session.GetId(tag);
@@ -1039,10 +1039,10 @@ namespace PeldevioDriverSIMPLSharp
             if (CPHub.Tidal.IsPolling(cpId))
                 CPHub.TidalSearch.ListSetTotal(cpId, (int)matchObj["data"]["total"]);
             
-            // An empty result returns here, before the loading flag is cleared.
             if (count == 0)
             {
                 Tools.log?.PrintCP(cpId, "No search results");
+                CPHub.TidalSearch.SetPageLoading(cpId, false);
                 return;
             }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Crestron.PeldevioAPI.ServiceModules;
 
 namespace PeldevioDriverSIMPLSharp.ServiceModules
 {

@@ -1,0 +1,242 @@
+// Stand-in for the Crestron SIMPL# SDK (Crestron.SimplSharp.CrestronSockets): a UDP server and a
+// TCP client on real .NET sockets, with only the members this driver calls.
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Crestron.SimplSharp.CrestronSockets
+{
+    public enum SocketErrorCodes
+    {
+        SOCKET_OK = 0,
+        SOCKET_ALREADY_LISTENING,
+        SOCKET_NOT_CONNECTED,
+        SOCKET_BIND_FAILED,
+        SOCKET_SEND_FAILED
+    }
+
+    public enum SocketStatus
+    {
+        SOCKET_STATUS_NO_CONNECT = 0,
+        SOCKET_STATUS_CONNECTED,
+        SOCKET_STATUS_CONNECT_FAILED,
+        SOCKET_STATUS_BROKEN_REMOTELY
+    }
+
+    public delegate void UDPServerReceiveDataEventHandler(UDPServer myUDPServer, int numberOfBytesReceived);
+
+    /// <summary>
+    /// One bound UDP socket; once ReceiveDataAsync is called every datagram received lands in
+    /// IncomingDataBuffer and the callback runs on the receive thread.
+    /// </summary>
+    public class UDPServer : IDisposable
+    {
+        Socket socket;
+        bool listening;
+
+        public byte[] IncomingDataBuffer { get; private set; } = new byte[65536];
+
+        public SocketErrorCodes EnableUDPServer(string addressToAcceptConnectionFrom, int localPort, int remotePort)
+        {
+            try
+            {
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                socket.Bind(new IPEndPoint(IPAddress.Parse(addressToAcceptConnectionFrom), localPort));
+                return SocketErrorCodes.SOCKET_OK;
+            }
+            catch (Exception)
+            {
+                socket?.Dispose();
+                socket = null;
+                return SocketErrorCodes.SOCKET_BIND_FAILED;
+            }
+        }
+
+        public SocketErrorCodes ReceiveDataAsync(UDPServerReceiveDataEventHandler callback)
+        {
+            if (socket == null)
+                return SocketErrorCodes.SOCKET_NOT_CONNECTED;
+            if (!listening)
+            {
+                listening = true;
+                Socket s = socket;
+                new Thread(() => ReceiveLoop(s, callback)) { IsBackground = true }.Start();
+            }
+            return SocketErrorCodes.SOCKET_ALREADY_LISTENING;
+        }
+
+        void ReceiveLoop(Socket s, UDPServerReceiveDataEventHandler callback)
+        {
+            EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+            while (true)
+            {
+                int received;
+                try
+                {
+                    received = s.ReceiveFrom(IncomingDataBuffer, ref from);
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                callback(this, received);
+            }
+        }
+
+        public SocketErrorCodes SendData(byte[] data, int dataLength, IPEndPoint remoteEndPoint)
+        {
+            if (socket == null)
+                return SocketErrorCodes.SOCKET_NOT_CONNECTED;
+            try
+            {
+                socket.SendTo(data, 0, dataLength, SocketFlags.None, remoteEndPoint);
+                return SocketErrorCodes.SOCKET_OK;
+            }
+            catch (Exception)
+            {
+                return SocketErrorCodes.SOCKET_SEND_FAILED;
+            }
+        }
+
+        public void Dispose()
+        {
+            socket?.Dispose();
+            socket = null;
+            listening = false;
+        }
+    }
+
+    public delegate void TCPClientConnectCallback(TCPClient myTCPClient);
+
+    /// <summary>
+    /// A TCP client for one address and port; every connect opens a new socket.
+    /// </summary>
+    public class TCPClient
+    {
+        readonly string address;
+        readonly int port;
+        Socket socket;
+        int timeoutInMs;
+
+        public byte[] IncomingDataBuffer { get; private set; }
+        public SocketStatus ClientStatus { get; private set; } = SocketStatus.SOCKET_STATUS_NO_CONNECT;
+
+        public TCPClient(string addressToConnectTo, int portNumber, int bufferSize)
+        {
+            address = addressToConnectTo;
+            port = portNumber;
+            IncomingDataBuffer = new byte[bufferSize];
+        }
+
+        public int SocketSendOrReceiveTimeOutInMs
+        {
+            get { return timeoutInMs; }
+            set
+            {
+                timeoutInMs = value;
+                ApplyTimeout(socket);
+            }
+        }
+
+        void ApplyTimeout(Socket s)
+        {
+            if (s == null)
+                return;
+            s.SendTimeout = timeoutInMs;
+            s.ReceiveTimeout = timeoutInMs;
+        }
+
+        /// <summary>
+        /// Returns at once; the callback runs on its own thread once connecting succeeds or fails.
+        /// </summary>
+        public SocketErrorCodes ConnectToServerAsync(TCPClientConnectCallback callback)
+        {
+            Task.Run(() =>
+            {
+                var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                try
+                {
+                    s.Connect(address, port);
+                    ApplyTimeout(s);
+                    socket = s;
+                    ClientStatus = SocketStatus.SOCKET_STATUS_CONNECTED;
+                }
+                catch (Exception)
+                {
+                    s.Dispose();
+                    ClientStatus = SocketStatus.SOCKET_STATUS_CONNECT_FAILED;
+                }
+                callback(this);
+            });
+            return SocketErrorCodes.SOCKET_OK;
+        }
+
+        /// <summary>
+        /// Waits up to a millisecond for data; a readable socket with nothing to read was closed by
+        /// the far end.
+        /// </summary>
+        public bool DataAvailable
+        {
+            get
+            {
+                Socket s = socket;
+                if (s == null || ClientStatus != SocketStatus.SOCKET_STATUS_CONNECTED)
+                    return false;
+                try
+                {
+                    if (!s.Poll(1000, SelectMode.SelectRead))
+                        return false;
+                    if (s.Available > 0)
+                        return true;
+                }
+                catch (Exception)
+                {
+                }
+                ClientStatus = SocketStatus.SOCKET_STATUS_BROKEN_REMOTELY;
+                return false;
+            }
+        }
+
+        public int ReceiveData()
+        {
+            try
+            {
+                int received = socket.Receive(IncomingDataBuffer);
+                if (received > 0)
+                    return received;
+            }
+            catch (Exception)
+            {
+            }
+            ClientStatus = SocketStatus.SOCKET_STATUS_BROKEN_REMOTELY;
+            return 0;
+        }
+
+        public SocketErrorCodes SendData(byte[] data, int dataLength)
+        {
+            if (socket == null || ClientStatus != SocketStatus.SOCKET_STATUS_CONNECTED)
+                return SocketErrorCodes.SOCKET_NOT_CONNECTED;
+            try
+            {
+                socket.Send(data, 0, dataLength, SocketFlags.None);
+                return SocketErrorCodes.SOCKET_OK;
+            }
+            catch (Exception)
+            {
+                ClientStatus = SocketStatus.SOCKET_STATUS_BROKEN_REMOTELY;
+                return SocketErrorCodes.SOCKET_SEND_FAILED;
+            }
+        }
+
+        public SocketErrorCodes DisconnectFromServer()
+        {
+            socket?.Dispose();
+            socket = null;
+            ClientStatus = SocketStatus.SOCKET_STATUS_NO_CONNECT;
+            return SocketErrorCodes.SOCKET_OK;
+        }
+    }
+}
