@@ -30,7 +30,7 @@ namespace PeldevioDriver.Tests
         {
             StartGateway();
             Program = new SimplProgram(new[] { "cp1", "cp2" }, Record);
-            Program.Start(true, "127.0.0.1", Port.ToString());
+            Program.Start(false, "127.0.0.1", Port.ToString());
             if (!WaitFor(() => Ready(0), 30000))
                 throw new Exception("The driver did not start: cp1 header is " + Value("cp1.HeaderStatus"));
         }

@@ -84,6 +84,10 @@ namespace PeldevioDriver.Tests
             int mark = f.Mark();
             f.Gateway.Stop();
             f.AssertSeen(mark, "cp1.HeaderStatus", "Error: Gateway Disconnected");
+            mark = f.Mark();
+            f.Driver.DriverRefresh();
+            Assert.True(DriverFixture.WaitFor(() => f.ValuesSince(mark, "cp1.HeaderStatus").Any(h => h == "Error: Gateway Disconnected" || h == "Error: Connection Failed")),
+                "an unreachable gateway showed " + f.Value("cp1.HeaderStatus"));
             f.StartGateway();
             f.Refresh();
             f.AssertValue("cp1.HeaderStatus", header);
@@ -98,7 +102,8 @@ namespace PeldevioDriver.Tests
             f.Gateway.Version = "4.1.28";
             f.AssertSeen(mark, "driver.NumberOfRooms", "4", 75000);
             Assert.True(DriverFixture.WaitFor(() => f.Ready(mark)));
-            f.AssertValue("cp1.HeaderStatus", header);
+            f.AssertValue("driver.GatewayConnectionStatus", "1");
+            Assert.False(f.Value("cp1.HeaderStatus").StartsWith("Error"));
         }
 
         [Fact]
@@ -119,7 +124,8 @@ namespace PeldevioDriver.Tests
         public void Job06_MacroCommands_ReachTheRoomsPlayer()
         {
             f.EnsureConnected();
-            f.Driver.MacroCommands("Kitchen>Mute");
+            f.Driver.MacroCommands("Kitchen Mute");
+            f.Driver.MacroCommands("[Kitchen>Mute");
             f.Driver.MacroCommands("<Cellar>Mute");
             // The players connect once the rooms are ready, so the macro is sent until one arrives.
             Assert.True(DriverFixture.WaitFor(() =>

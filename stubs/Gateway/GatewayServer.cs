@@ -111,6 +111,11 @@ namespace Gateway
             lock (gate) return (JObject)Room(roomName)["state"].DeepClone();
         }
 
+        public IReadOnlyList<string> RoomQueue(string roomName)
+        {
+            lock (gate) return Room(roomName)["queue"].Select(id => (string)id).ToList();
+        }
+
         public JObject MediaItem(string id)
         {
             lock (gate) return (JObject)house["media"][id]?.DeepClone();

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 
 namespace Gateway
 {
@@ -33,27 +32,7 @@ namespace Gateway
         public LpecPlayers(Dictionary<string, string> roomsByAddress)
         {
             this.roomsByAddress = roomsByAddress;
-            listener = new TcpListener(IPAddress.Any, 23);
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
-        }
-
-        void Accept()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = listener.AcceptTcpClient();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                new Thread(() => Serve(client)) { IsBackground = true }.Start();
-            }
+            listener = TcpAcceptor.Listen(IPAddress.Any, 23, Serve);
         }
 
         void Serve(TcpClient client)

@@ -83,27 +83,7 @@ namespace Gateway
         {
             this.received = received;
             this.closed = closed;
-            listener = new TcpListener(IPAddress.Parse(address), port);
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
-        }
-
-        void Accept()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = listener.AcceptTcpClient();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                new Thread(() => Serve(client)) { IsBackground = true }.Start();
-            }
+            listener = TcpAcceptor.Listen(IPAddress.Parse(address), port, Serve);
         }
 
         void Serve(TcpClient client)
