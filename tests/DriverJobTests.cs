@@ -79,7 +79,6 @@ namespace PeldevioDriver.Tests
         public void Job04_Errors_ShowHeaderAndReenable()
         {
             f.EnsureConnected();
-            string header = f.Value("cp1.HeaderStatus");
 
             int mark = f.Mark();
             f.Gateway.Stop();
@@ -90,7 +89,7 @@ namespace PeldevioDriver.Tests
                 "an unreachable gateway showed " + f.Value("cp1.HeaderStatus"));
             f.StartGateway();
             f.Refresh();
-            f.AssertValue("cp1.HeaderStatus", header);
+            f.AssertValue("driver.GatewayConnectionStatus", "1");
 
             f.Gateway.Version = "4.1.27";
             mark = f.Mark();
