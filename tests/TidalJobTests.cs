@@ -1,4 +1,4 @@
-using System.Linq;
+using System.Collections.Generic;
 using Xunit;
 
 namespace PeldevioDriver.Tests
@@ -15,7 +15,7 @@ namespace PeldevioDriver.Tests
 
         PeldevioDriverSIMPLSharp.ServiceModules.TidalModule Tidal => f.Tidal("cp1");
 
-        System.Collections.Generic.IReadOnlyList<string> Queue => f.Gateway.RoomQueue("Living Room");
+        IReadOnlyList<string> Queue => f.Gateway.RoomQueue("Living Room");
 
         /// <summary>
         /// Living Room on cp1 with Tidal loaded afresh and What's New open on its Tracks.

@@ -165,7 +165,7 @@ namespace Gateway
                     return;
                 }
 
-                if (path == topologyPath || statusPaths.ContainsKey(path))
+                if (path == topologyPath || (statusPaths.ContainsKey(path) && room != null))
                 {
                     Subscribe(client, tag, path, roomName, (int?)request["update"] == 1);
                     Send(client, Status(path, tag, room));
