@@ -70,13 +70,12 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         void ReceiveLoop(Socket s, UDPServerReceiveDataEventHandler callback)
         {
-            EndPoint from = new IPEndPoint(IPAddress.Any, 0);
             while (true)
             {
                 int received;
                 try
                 {
-                    received = s.ReceiveFrom(IncomingDataBuffer, ref from);
+                    received = s.Receive(IncomingDataBuffer);
                 }
                 catch (Exception)
                 {

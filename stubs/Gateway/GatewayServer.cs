@@ -58,9 +58,6 @@ namespace Gateway
         LpecPlayers players;
         int lastSession;
 
-        public string Address { get; private set; }
-        public int Port { get; private set; }
-
         /// <summary>
         /// Lines the players received over LPEC, as "room: line".
         /// </summary>
@@ -85,9 +82,6 @@ namespace Gateway
         public void Start(string address, int port, string dataFile)
         {
             house = JObject.Parse(File.ReadAllText(dataFile));
-            Address = address;
-            Port = port;
-
             server = new WebSocketListener(address, port, Handle, Closed);
 
             discovery = new DiscoveryResponder(address, port, (string)house["udn"], (bool)house["onDevice"]);
