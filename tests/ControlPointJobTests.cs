@@ -79,6 +79,14 @@ namespace PeldevioDriver.Tests
             f.AssertValue("cp1.SubHeaderStatus", "Kitchen");
             f.AssertValue("cp1.HeaderStatus", "Living Room");
             f.AssertValue("cp1.VolumeStatus", (string)f.Gateway.RoomState("Kitchen")["volume"]["volume"]);
+
+            f.Cp("cp1").RoomSelect(5);
+            f.AssertValue("cp1.HeaderStatus", "Hall Group");
+            f.AssertValue("cp1.SubHeaderStatus", "");
+            f.Cp("cp1").RoomSelect(6);
+            f.AssertValue("cp1.HeaderStatus", "Hall Group");
+            f.AssertValue("cp1.SubHeaderStatus", "Hall");
+            f.AssertValue("cp1.StandbyAvailable", "0");
         }
 
         [Fact]

@@ -21,14 +21,18 @@ namespace PeldevioDriver.Tests
             f.EnsureConnected();
             Assert.Equal("1", f.Value("driver.DriverStatus"));
             Assert.Equal("1", f.Value("driver.GatewayConnectionStatus"));
-            Assert.Equal("4", f.Value("driver.NumberOfRooms"));
+            Assert.Equal("8", f.Value("driver.NumberOfRooms"));
             Assert.Equal("Living Room (2)", f.Value("driver.RoomName[1]"));
             Assert.Equal("&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;Kitchen", f.Value("driver.RoomName[2]"));
             Assert.Equal("&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;Dining Room", f.Value("driver.RoomName[3]"));
             Assert.Equal("Study", f.Value("driver.RoomName[4]"));
+            Assert.Equal("Hall Group (2)", f.Value("driver.RoomName[5]"));
+            Assert.Equal("&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;Hall", f.Value("driver.RoomName[6]"));
+            Assert.Equal("&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;&nbsp;Garden", f.Value("driver.RoomName[7]"));
             Assert.Equal("1", f.Value("driver.RoomStandbyAvailable[4]"));
+            Assert.Equal("0", f.Value("driver.RoomStandbyAvailable[6]"));
             Assert.True(f.Seen(0, "cp1.HeaderStatus", "Room Not Selected"));
-            Assert.True(DriverFixture.WaitFor(() => f.Gateway.LpecConnectedRooms.Count == 4),
+            Assert.True(DriverFixture.WaitFor(() => f.Gateway.LpecConnectedRooms.Count == 6),
                 "LPEC connections: " + string.Join(", ", f.Gateway.LpecConnectedRooms));
         }
 
@@ -45,7 +49,7 @@ namespace PeldevioDriver.Tests
             new Thread(() => f.Driver.Initialize("", "", 20, 10)).Start();
             f.AssertSeen(mark, "cp1.HeaderStatus", "Searching for Gateway API...");
             f.AssertSeen(mark, "driver.GatewayConnectionStatus", "1");
-            f.AssertSeen(mark, "driver.NumberOfRooms", "4");
+            f.AssertSeen(mark, "driver.NumberOfRooms", "8");
             f.AssertValue("driver.RoomName[1]", "Living Room (2)");
             Assert.True(DriverFixture.WaitFor(() => f.Ready(mark)), "the rooms did not get ready");
         }
@@ -64,14 +68,14 @@ namespace PeldevioDriver.Tests
             mark = f.Mark();
             f.Driver.DriverToggle();
             f.AssertSeen(mark, "driver.DriverStatus", "1");
-            f.AssertSeen(mark, "driver.NumberOfRooms", "4");
+            f.AssertSeen(mark, "driver.NumberOfRooms", "8");
             Assert.True(DriverFixture.WaitFor(() => f.Ready(mark)));
             f.AssertValue("cp1.HeaderStatus", header);
 
             mark = f.Mark();
             f.Refresh();
             Assert.True(f.Seen(mark, "driver.GatewayConnectionStatus", "0"));
-            Assert.True(f.Seen(mark, "driver.NumberOfRooms", "4"));
+            Assert.True(f.Seen(mark, "driver.NumberOfRooms", "8"));
             f.AssertValue("driver.GatewayConnectionStatus", "1");
         }
 
@@ -99,7 +103,7 @@ namespace PeldevioDriver.Tests
                 "the countdown did not move");
 
             f.Gateway.Version = "4.1.28";
-            f.AssertSeen(mark, "driver.NumberOfRooms", "4", 75000);
+            f.AssertSeen(mark, "driver.NumberOfRooms", "8", 75000);
             Assert.True(DriverFixture.WaitFor(() => f.Ready(mark)));
             f.AssertValue("driver.GatewayConnectionStatus", "1");
             Assert.False(f.Value("cp1.HeaderStatus").StartsWith("Error"));
