@@ -337,7 +337,7 @@ namespace Gateway
                     break;
                 case "/V2/seek/set_position":
                     state["seek"]["elapsed"] = (int)request["position"];
-                    Changed(room, "seek");
+                    Changed(room, "seek", "transport");
                     break;
                 case "/V2/pins/set":
                     JToken pinItem = house["media"][(string)request["media_id"]];
