@@ -240,6 +240,17 @@ namespace PeldevioDriver.Tests
             f.AssertValue("cp1.SourceStatus", "Playlist");
             f.AssertValue("cp1.MetadataLine1", "Green Track 1");
             Assert.Single(f.Gateway.Requests.Skip(requests), r => (string)r["requestPath"] == "/room/select");
+
+            f.SelectRoom("cp1", 4);
+            f.AssertValue("cp1.HeaderStatus", "Study");
+            for (int n = 1; n <= 6; n++)
+            {
+                f.AssertValue("cp1.PinName[" + n + "]", "Unavailable");
+                Assert.Equal("0", f.Value("cp1.PinAvailable[" + n + "]"));
+            }
+            f.SelectRoom("cp1", 1);
+            f.AssertValue("cp1.PinName[2]", "Green Album");
+            f.AssertValue("cp1.PinAvailable[2]", "1");
         }
 
         [Fact]
@@ -255,6 +266,8 @@ namespace PeldevioDriver.Tests
             f.AssertValue("cp1.TimeRemaining", "-01:31");
             f.AssertValue("cp1.MediaProgress", "126");
             Assert.Equal(90, (int)Living["seek"]["elapsed"]);
+            f.AssertValue("cp1.PlayPauseAvailable", "1");
+            f.AssertValue("cp1.SkipAvailable", "1");
         }
 
         [Fact]

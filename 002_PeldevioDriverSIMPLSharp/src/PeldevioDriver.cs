@@ -553,10 +553,16 @@ namespace PeldevioDriverSIMPLSharp
 
         /// <summary>
         /// A pin named "Empty" is shown as empty and disabled; any other name is HTML-encoded and
-        /// enabled with its artwork.
+        /// enabled with its artwork. A room without a pins endpoint shows every slot unavailable.
         /// </summary>
         void PinsUpdate(string cpId)
         {
+            if (pins.GetMessage(CPHub.GetSelectedRoom(cpId)) == "Pins endpoint not available")
+            {
+                PinsDisable(cpId);
+                return;
+            }
+
             for (ushort i = 0; i < pinCount; i++)
             {
                 var name = pins.GetName(CPHub.GetSelectedRoom(cpId), i);
