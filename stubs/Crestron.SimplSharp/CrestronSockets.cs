@@ -117,6 +117,7 @@ namespace Crestron.SimplSharp.CrestronSockets
     {
         readonly string address;
         readonly int port;
+        readonly object sync = new object();
         Socket socket;
         int timeoutInMs;
 
@@ -150,23 +151,31 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         /// <summary>
         /// Returns at once; the callback runs on its own thread once connecting succeeds or fails.
+        /// A disconnect while connecting closes the socket, and the callback then sees NO_CONNECT.
         /// </summary>
         public SocketErrorCodes ConnectToServerAsync(TCPClientConnectCallback callback)
         {
+            var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            lock (sync) socket = s;
             Task.Run(() =>
             {
-                var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                bool connected = false;
                 try
                 {
                     s.Connect(address, port);
                     ApplyTimeout(s);
-                    socket = s;
-                    ClientStatus = SocketStatus.SOCKET_STATUS_CONNECTED;
+                    connected = true;
                 }
                 catch (Exception)
                 {
                     s.Dispose();
-                    ClientStatus = SocketStatus.SOCKET_STATUS_CONNECT_FAILED;
+                }
+                lock (sync)
+                {
+                    if (socket == s)
+                        ClientStatus = connected ? SocketStatus.SOCKET_STATUS_CONNECTED : SocketStatus.SOCKET_STATUS_CONNECT_FAILED;
+                    else
+                        s.Dispose();
                 }
                 callback(this);
             });
@@ -232,9 +241,12 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         public SocketErrorCodes DisconnectFromServer()
         {
-            socket?.Dispose();
-            socket = null;
-            ClientStatus = SocketStatus.SOCKET_STATUS_NO_CONNECT;
+            lock (sync)
+            {
+                socket?.Dispose();
+                socket = null;
+                ClientStatus = SocketStatus.SOCKET_STATUS_NO_CONNECT;
+            }
             return SocketErrorCodes.SOCKET_OK;
         }
     }
