@@ -141,11 +141,14 @@ namespace Gateway
             string tag = (string)request["tag"];
             string roomName = (string)request["room"];
             // websocket-sharp's client on this runtime loses a message that arrives while its
-            // OnOpen handler still runs, and the driver sends its first request from that handler.
+            // OnOpen handler still runs: it hands the queued message to Delegate.BeginInvoke,
+            // which throws out of Connect and leaves the client deaf. The driver sends its first
+            // request from that handler and then only returns from it, which took at most 40 ms
+            // here with both cores busy; a first answer a second later finds the handler returned.
             bool first;
             lock (gate) first = answered.Add(client);
             if (first)
-                Thread.Sleep(100);
+                Thread.Sleep(1000);
 
             Console.WriteLine("Gateway request " + path + " tag=" + tag + (roomName != null ? " room=" + roomName : "") + " " + text);
 
