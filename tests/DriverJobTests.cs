@@ -1,6 +1,8 @@
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading;
+using Crestron.PeldevioAPI;
 using Xunit;
 
 namespace PeldevioDriver.Tests
@@ -51,6 +53,26 @@ namespace PeldevioDriver.Tests
             f.AssertSeen(mark, "driver.GatewayConnectionStatus", "1");
             f.AssertSeen(mark, "driver.NumberOfRooms", "8");
             f.AssertValue("driver.RoomName[1]", "Living Room (2)");
+            Assert.True(DriverFixture.WaitFor(() => f.Ready(mark)), "the rooms did not get ready");
+
+            // Another device's query reaches the discovery port before the gateway answers.
+            f.Driver.DriverToggle();
+            f.AssertValue("driver.DriverStatus", "0");
+            f.Gateway.Stop();
+            mark = f.Mark();
+            new Thread(() => f.Driver.Initialize("", "", 20, 10)).Start();
+            f.AssertSeen(mark, "cp1.HeaderStatus", "Searching for Gateway API...");
+            byte[] query = new GatewayDiscovery().GetMulticastQuery(GATEWAY_TYPE.ON_DEVICE);
+            using (var other = new UdpClient())
+            {
+                for (int i = 0; i < 10; i++)
+                {
+                    other.Send(query, query.Length, "127.0.0.1", 54542);
+                    Thread.Sleep(100);
+                }
+            }
+            f.StartGateway();
+            f.AssertSeen(mark, "driver.GatewayConnectionStatus", "1", 20000);
             Assert.True(DriverFixture.WaitFor(() => f.Ready(mark)), "the rooms did not get ready");
         }
 

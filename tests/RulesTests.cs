@@ -105,6 +105,23 @@ namespace PeldevioDriver.Tests
         }
 
         [Fact]
+        public void Sources_ReportAChangeOnlyWhenTheVisibleSourcesChange()
+        {
+            var sources = new Sources();
+            System.Func<string, string, JObject> message = (visible, current) => new JObject
+            {
+                ["room"] = "Den",
+                ["data"] = new JObject { ["visible_sources"] = new JArray(new JObject { ["display_name"] = visible }), ["current_source"] = current },
+            };
+            sources.StoreState(message("Radio", "Radio"));
+            Assert.True(sources.HaveAvailableSourcesChanged("Den"));
+            sources.StoreState(message("Radio", "TV"));
+            Assert.False(sources.HaveAvailableSourcesChanged("Den"));
+            sources.StoreState(message("Playlist", "TV"));
+            Assert.True(sources.HaveAvailableSourcesChanged("Den"));
+        }
+
+        [Fact]
         public void StateCaches_AnswerEmptyForAnUnknownRoomOrAMissingField()
         {
             var bare = new JObject { ["room"] = "Den", ["data"] = new JObject() };

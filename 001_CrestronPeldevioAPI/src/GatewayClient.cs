@@ -1157,8 +1157,17 @@ namespace Crestron.PeldevioAPI
             // The polling flag is stored here because it is read later, inside OnOpen, not during
             // this call.
             this.enablePolling = enablePolling;
-            // Each Connect call builds a new socket and replaces the reference. Handlers stay
-            // attached to any earlier instance.
+            // Each Connect call builds a new socket and replaces the reference. An earlier socket
+            // is closed without its handlers first, so its close cannot stop this connection's
+            // polling or report it disconnected.
+            if (wsClient != null)
+            {
+                wsClient.OnMessage -= WsClient_OnMessage;
+                wsClient.OnOpen -= WsClient_OnOpen;
+                wsClient.OnClose -= WsClient_OnClose;
+                cts?.Cancel();
+                wsClient.Close();
+            }
             wsClient = new WebSocketSharp.WebSocket(url);
             // Handlers must be attached before Connect, or an open event raised during the
             // connection attempt would be missed.

@@ -184,7 +184,11 @@ namespace Crestron.PeldevioAPI
                 this.log?.Print("Stored gateway endpoint: " + this.gatewayIP + ":" + this.gatewayPort);
             }
             else
+            {
                 this.log?.Print("Incorrect discovery response, discarding");
+                // Each receive takes one datagram, so the next one is asked for here.
+                udpServer.ReceiveDataAsync(this.DiscoveryRecieveCallback);
+            }
         }
 
         public void Stop()
@@ -301,7 +305,8 @@ namespace Crestron.PeldevioAPI
         }
 
         /// <summary>
-        /// Ports up to and including 1024 are rejected; null or non-numeric text returns false.
+        /// Ports up to and including 1024 and above 65535 are rejected; null or non-numeric text
+        /// returns false.
         /// </summary>
         public bool ValidatePort(string portString)
         {
@@ -314,7 +319,7 @@ namespace Crestron.PeldevioAPI
             {
                 return false;
             }
-            if (port < 1025 || port > 65536)
+            if (port < 1025 || port > 65535)
                 return false;
 
             return true;

@@ -57,6 +57,9 @@ namespace Crestron.PeldevioAPI
         /// </summary>
         public void Connect()
         {
+            // Cleared so that a drop after this connect is retried, even after an earlier
+            // Disconnect.
+            this.disconnectInitiated = false;
             try
             {
                 this.client.ConnectToServerAsync(this.ClientSocketStatusChange);

@@ -57,12 +57,12 @@ namespace Crestron.PeldevioAPI
         }
 
         /// <summary>
-        /// Compares the references of the two stored objects, not their JSON contents, and throws
+        /// Compares the visible sources of the last two messages by their JSON contents, and throws
         /// KeyNotFoundException for a room that was never stored.
         /// </summary>
         public bool HaveAvailableSourcesChanged(string roomName)
         {
-            return this.states[roomName] == this.prevStates[roomName];
+            return !JToken.DeepEquals(this.states[roomName]["data"]?["visible_sources"], this.prevStates[roomName]["data"]?["visible_sources"]);
         }
 
         public void Remove(string key)

@@ -40,9 +40,8 @@ namespace Crestron.PeldevioAPI
                 return true;
             }
 
-            // Object.Equals compares references, so a new message with identical contents still
-            // counts as new.
-            if(Object.Equals(input, this.state))
+            // Compared by JSON contents, so a new message with identical contents is not new.
+            if(JToken.DeepEquals(input, this.state))
             {
                 return false;
             }

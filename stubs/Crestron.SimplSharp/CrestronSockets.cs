@@ -28,13 +28,13 @@ namespace Crestron.SimplSharp.CrestronSockets
     public delegate void UDPServerReceiveDataEventHandler(UDPServer myUDPServer, int numberOfBytesReceived);
 
     /// <summary>
-    /// One bound UDP socket; once ReceiveDataAsync is called every datagram received lands in
-    /// IncomingDataBuffer and the callback runs on the receive thread.
+    /// One bound UDP socket; each ReceiveDataAsync call receives one datagram into
+    /// IncomingDataBuffer and runs the callback on a receive thread, so a caller that wants more
+    /// calls ReceiveDataAsync again.
     /// </summary>
     public class UDPServer : IDisposable
     {
         Socket socket;
-        bool listening;
 
         public byte[] IncomingDataBuffer { get; private set; } = new byte[65536];
 
@@ -57,20 +57,10 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         public SocketErrorCodes ReceiveDataAsync(UDPServerReceiveDataEventHandler callback)
         {
-            if (socket == null)
+            Socket s = socket;
+            if (s == null)
                 return SocketErrorCodes.SOCKET_NOT_CONNECTED;
-            if (!listening)
-            {
-                listening = true;
-                Socket s = socket;
-                new Thread(() => ReceiveLoop(s, callback)) { IsBackground = true }.Start();
-            }
-            return SocketErrorCodes.SOCKET_ALREADY_LISTENING;
-        }
-
-        void ReceiveLoop(Socket s, UDPServerReceiveDataEventHandler callback)
-        {
-            while (true)
+            new Thread(() =>
             {
                 int received;
                 try
@@ -82,7 +72,8 @@ namespace Crestron.SimplSharp.CrestronSockets
                     return;
                 }
                 callback(this, received);
-            }
+            }) { IsBackground = true }.Start();
+            return SocketErrorCodes.SOCKET_ALREADY_LISTENING;
         }
 
         public SocketErrorCodes SendData(byte[] data, int dataLength, IPEndPoint remoteEndPoint)
@@ -104,7 +95,6 @@ namespace Crestron.SimplSharp.CrestronSockets
         {
             socket?.Dispose();
             socket = null;
-            listening = false;
         }
     }
 
