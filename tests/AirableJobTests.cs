@@ -52,9 +52,11 @@ namespace PeldevioDriver.Tests
             f.AssertValue("cp1.airable.PageInfo", "Page 2 of 2");
             f.AssertValue("cp1.airable.ItemName[5]", "Jazz Radio 25");
             f.AssertValue("cp1.airable.NumberOfItems", "5");
+            airable.NextPage();
             airable.PrevPage();
             f.AssertValue("cp1.airable.PageInfo", "Page 1 of 2");
             f.AssertValue("cp1.airable.ItemName[1]", "Jazz Radio 1");
+            airable.PrevPage();
 
             airable.ContainerSelect(2);
             f.AssertValue("cp1.airable.ContainerSelected[2]", "1");

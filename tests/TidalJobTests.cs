@@ -71,6 +71,7 @@ namespace PeldevioDriver.Tests
             Tidal.BrowseNextPage();
             f.AssertValue("cp1.tidal.BrowsePageInfo", "Page 2 of 2");
             f.AssertValue("cp1.tidal.BrowseListItemLine1[1]", "Blue Track 21");
+            Tidal.BrowseNextPage();
             Tidal.BrowsePrevPage();
             f.AssertValue("cp1.tidal.BrowsePageInfo", "Page 1 of 2");
             f.AssertValue("cp1.tidal.BrowseListItemLine1[1]", "Blue Track 1");
@@ -93,6 +94,13 @@ namespace PeldevioDriver.Tests
             f.AssertValue("cp1.tidal.BrowseContainerName[2]", "Rock");
             f.AssertValue("cp1.tidal.BrowseContainerReturnAvailable", "0");
             f.AssertValue("cp1.tidal.WhatsNewAvailable", "1");
+            Tidal.BrowseContainerSelect(2);
+            f.AssertValue("cp1.tidal.BrowseContainerName[2]", "Fresh");
+            int mark = f.Mark();
+            Tidal.BrowseContainerSelect(2);
+            f.AssertSeen(mark, "cp1.tidal.BrowsePageInfo", "Page 1 of 1");
+            Tidal.BrowseContainerReturn();
+            f.AssertValue("cp1.tidal.BrowseContainerName[2]", "Rock");
 
             Tidal.WhatsNew();
             f.AssertValue("cp1.tidal.BrowseContainerName[3]", "Tracks");
@@ -125,6 +133,7 @@ namespace PeldevioDriver.Tests
             Tidal.CollectionNextPage();
             f.AssertValue("cp1.tidal.CollectionPageInfo", "Page 2 of 2");
             f.AssertValue("cp1.tidal.CollectionItemLine1[1]", "Blue Track 21");
+            Tidal.CollectionNextPage();
             Tidal.CollectionPrevPage();
             f.AssertValue("cp1.tidal.CollectionPageInfo", "Page 1 of 2");
             f.AssertValue("cp1.tidal.CollectionItemLine1[1]", "Blue Track 1");
@@ -155,6 +164,7 @@ namespace PeldevioDriver.Tests
             Tidal.SearchNextPage();
             f.AssertValue("cp1.tidal.SearchPageInfo", "Page 2 of 2");
             f.AssertValue("cp1.tidal.SearchListItemLine1[1]", "Blue Track 21");
+            Tidal.SearchNextPage();
             Tidal.SearchPrevPage();
             f.AssertValue("cp1.tidal.SearchPageInfo", "Page 1 of 2");
             f.AssertValue("cp1.tidal.SearchListItemLine1[2]", "Blue Track 2");

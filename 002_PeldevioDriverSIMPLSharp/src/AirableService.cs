@@ -105,9 +105,10 @@ namespace PeldevioDriverSIMPLSharp
 				// Root level of the service: replaces the container list and selects the first
 				// container.
 				case "md.airable":
-					// Handle container received
+					// Handle container received. The first container's own browse response
+					// clears the loading flag that selecting it set.
 					ContainersReceived(cpId, count, children);
-					break;
+					return;
 				// A container page. The total item count is stored only while the module is
 				// polling, and it drives the page count used by NextPage.
 				case "md.container.airable":
@@ -254,8 +255,7 @@ namespace PeldevioDriverSIMPLSharp
 			if(!BrowsePagingAvailable(cpId))
 			{
 				// BrowsePagingAvailable has already logged the reason. When it returns true it
-				// also sets the loading flag, so every early return after that point leaves the
-				// flag set.
+				// also sets the loading flag, which is cleared below when no page is requested.
 				return;
 			}
 
@@ -271,10 +271,9 @@ namespace PeldevioDriverSIMPLSharp
 			}
 			else
 			{
-				// The loading flag set by BrowsePagingAvailable is not cleared on this branch, so
-				// later page requests are ignored until another browse response arrives.
 				Tools.log?.PrintCP(cpId, airable, "First airable page currently" +
 				 " active. Can't go back a page");
+				CPHub.AirableBrowse.SetPageLoading(cpId, false);
 			}
 		}
 
@@ -301,9 +300,9 @@ namespace PeldevioDriverSIMPLSharp
 			}
 			else
 			{
-				// The loading flag is still set on this path as well.
 				Tools.log?.PrintCP(cpId, airable, "Last airable page currently" +
 				 " active. Can't go forward a page");
+				CPHub.AirableBrowse.SetPageLoading(cpId, false);
 			}
 		}
 
@@ -328,8 +327,7 @@ namespace PeldevioDriverSIMPLSharp
 
 		/// <summary>
 		/// Returns true only when a container is active and no page is loading, and it marks a page
-		/// as loading as a side effect. Callers must issue a request afterwards, or the flag stays
-		/// set.
+		/// as loading as a side effect. Callers must issue a request afterwards, or clear the flag.
 		/// </summary>
 		public bool BrowsePagingAvailable(string cpId)
 		{

@@ -34,7 +34,7 @@ namespace PeldevioDriverSIMPLSharp
         {
             Tools.log?.Print(cphub, "Adding control point <" + controlPoint.cpId + "> to system...");
             // Check count
-            if (Count() > MaxCPHub)
+            if (Count() >= MaxCPHub)
             {
                 Tools.log?.Print(cphub, "WARNING: Maximum recommended number of control points reached");
             }
@@ -630,6 +630,7 @@ namespace PeldevioDriverSIMPLSharp
 					AirableModules[cpId].SetItemName("", i);
 					AirableModules[cpId].SetItemDescription("", i);
 					AirableModules[cpId].SetItemArtworkUri("", i);
+					AirableModules[cpId].SetItemActionVisible(false, i);
 					AirableModules[cpId].SetSearchName("", i);
 					AirableModules[cpId].SetSearchDescription("", i);
 					AirableModules[cpId].SetSearchArtworkUri("", i);
@@ -1417,7 +1418,7 @@ namespace PeldevioDriverSIMPLSharp
 					Line2 = line2,
 					ArtworkUri = artworkUri,
 					FavouriteStatus = favouriteStatus,
-					Source = "browse.listitem",
+					Source = "browse.listcollection",
 					Index = collectionIndex
 				});
 				TidalBrowse.SetListCollectionLine1(cpId, line1, collectionIndex);

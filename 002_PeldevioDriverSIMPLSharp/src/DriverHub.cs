@@ -23,7 +23,7 @@ namespace PeldevioDriverSIMPLSharp
             else
             {
                 Crestron.SimplSharp.CrestronConsole.PrintLine("[PeldevioDriver] ERROR: Driver module already registered in system");
-                DriverModule.Registered = false;
+                driver.Registered = false;
                 // The error is printed before throwing, so it shows on the console even if the
                 // caller catches the exception.
                 throw new DriverAlreadyRegisteredException();

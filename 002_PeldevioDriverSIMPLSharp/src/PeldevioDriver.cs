@@ -118,9 +118,10 @@ namespace PeldevioDriverSIMPLSharp
         {
             Tools.log?.Print("Error occured: " + error.ToString());
 
-            // WaitOne(0) takes the mutex only if it is free at once; a failed take also clears
-            // disabling so a later reset is not blocked.
-            if (!errorMutex.WaitOne(0) || errorState)
+            // The mutex is tried only while no error is set, so it is always released below;
+            // WaitOne(0) takes it only if it is free at once. A failed take also clears disabling
+            // so a later reset is not blocked.
+            if (errorState || !errorMutex.WaitOne(0))
             {
                 Tools.log?.Print("Error in progress, ignoring");
                 disabling = false;
@@ -238,8 +239,7 @@ namespace PeldevioDriverSIMPLSharp
         {
             Tools.log?.Print("Input macro: " + command);
 
-            // An empty command throws IndexOutOfRangeException here before any check.
-            if (command[0] != '<')
+            if (!command.StartsWith("<"))
             {
                 Tools.log?.Print("ERROR: Received invalid macro command: first character was not a left chevron");
                 return;
@@ -281,12 +281,11 @@ namespace PeldevioDriverSIMPLSharp
         {
             // Remove invalid keys
             if (string.IsNullOrEmpty(room)) return;
-            // Data for an unknown room is dropped, but execution falls through and the roomData
-            // indexer below throws KeyNotFoundException.
             if (!roomData.ContainsKey(room))
             {
                 Tools.log?.Print("Metadata", "Received response for room that is not in room data");
                 metadata.Remove(room);
+                return;
             }
 
             // During initial load only subscription is recorded; panels are filled once the
@@ -507,12 +506,11 @@ namespace PeldevioDriverSIMPLSharp
         {
             // Remove invalid keys
             if (string.IsNullOrEmpty(room)) return;
-            // Unknown rooms fall through, so the roomData indexer below throws
-            // KeyNotFoundException.
             if (!roomData.ContainsKey(room))
             {
                 Tools.log?.Print("Pins", "Received response for room that is not in room data");
                 pins.Remove(room);
+                return;
             }
 
             // re-subscribe if no pins endpoint is available
@@ -727,12 +725,11 @@ namespace PeldevioDriverSIMPLSharp
         {
             // Remove invalid keys
             if (string.IsNullOrEmpty(room)) return;
-            // Unknown rooms fall through, so RoomStandbyUpdate reads a removed entry and the
-            // roomData indexer below throws.
             if (!roomData.ContainsKey(room))
             {
                 Tools.log?.Print("Product", "Received response for room that is not in room data");
                 product.Remove(room);
+                return;
             }
 
             RoomStandbyUpdate(room);
@@ -843,11 +840,11 @@ namespace PeldevioDriverSIMPLSharp
         {
             // Remove invalid keys
             if (string.IsNullOrEmpty(room)) return;
-            // Unknown rooms fall through, so the roomData indexer below throws.
             if (!roomData.ContainsKey(room))
             {
                 Tools.log?.Print("Queue", "Received response for room that is not in room data");
                 queue.Remove(room);
+                return;
             }
 
             if (initializing)
@@ -984,11 +981,11 @@ namespace PeldevioDriverSIMPLSharp
         {
             // Remove invalid keys
             if (string.IsNullOrEmpty(room)) return;
-            // Unknown rooms fall through, so the roomData indexer below throws.
             if (!roomData.ContainsKey(room))
             {
                 Tools.log?.Print("Seek", "Received response for room that is not in room data");
                 seek.Remove(room);
+                return;
             }
 
             if (initializing)
@@ -1033,9 +1030,8 @@ namespace PeldevioDriverSIMPLSharp
                 var elapsed = seek.GetElapsed(room);
                 var duration = seek.GetDuration(room);
                 var remaining = duration - elapsed;
-                // A zero duration gives NaN or infinity here and the cast result is not
-                // meaningful.
-                p = (int)((float)elapsed / (float)duration * 255f);
+                // A zero duration, as at a track's start, shows no progress.
+                p = duration > 0 ? (int)((float)elapsed / (float)duration * 255f) : 0;
 
                 var te = TimeSpan.FromSeconds(elapsed);
                 var tr = TimeSpan.FromSeconds(remaining);
@@ -1131,6 +1127,7 @@ namespace PeldevioDriverSIMPLSharp
             {
                 Tools.log?.Print("Services", "Received response for room that is not in room data");
                 services.Remove(room);
+                return;
             }
 
             if (initializing)
@@ -1289,11 +1286,11 @@ namespace PeldevioDriverSIMPLSharp
         {
             // Remove invalid keys
             if (string.IsNullOrEmpty(room)) return;
-            // Unknown rooms fall through, so the roomData indexer below throws.
             if (!roomData.ContainsKey(room))
             {
                 Tools.log?.Print("Sources", "Received response for room that is not in room data");
                 sources.Remove(room);
+                return;
             }
 
             if (initializing)
@@ -1506,9 +1503,10 @@ namespace PeldevioDriverSIMPLSharp
         Topology topology = new Topology();
         /// <summary>
         /// Held from a topology message until the ten-second readiness wait completes, so the next
-        /// topology waits for the current one to finish.
+        /// topology waits for the current one to finish. A semaphore, not a Mutex, because the
+        /// readiness task releases it on another thread.
         /// </summary>
-        Mutex topologyMutex = new Mutex();
+        Semaphore topologyMutex = new Semaphore(1, 1);
 
         public event EventHandler<AnalogEventArgs> NumberOfRooms;
         public void SetNumberOfRooms(int val)
@@ -1541,6 +1539,7 @@ namespace PeldevioDriverSIMPLSharp
                 // is treated as taken.
                 locked = true;
             }
+            var readiness = tokenSource;
             try
             {
                 // Only a changed topology is processed; an unchanged repeat releases the mutex
@@ -1552,9 +1551,9 @@ namespace PeldevioDriverSIMPLSharp
             }
             finally
             {
-                // When TopologyUpdate ran, the mutex is also released by the readiness task; Mutex
-                // is owned per thread, so that release is made on a thread that does not own it.
-                if (locked) topologyMutex.ReleaseMutex();
+                // Once TopologyUpdate has started a readiness wait, that task releases the mutex
+                // when it completes.
+                if (locked && tokenSource == readiness) topologyMutex.Release();
             }
         }
 
@@ -1759,11 +1758,12 @@ namespace PeldevioDriverSIMPLSharp
 
                     startupTimeout.Cancel();
 
-                    topologyMutex.ReleaseMutex();
+                    topologyMutex.Release();
                 }
                 else
                 {
                     ErrorOccurred(DRIVER_ERROR_CODES.LOADING_TOPOLOGY_FAILED_ERROR);
+                    topologyMutex.Release();
                 }
             });
         }
@@ -1895,11 +1895,11 @@ namespace PeldevioDriverSIMPLSharp
         {
             // Remove invalid keys
             if (string.IsNullOrEmpty(room)) return;
-            // Unknown rooms fall through, so the roomData indexer below throws.
             if (!roomData.ContainsKey(room))
             {
                 Tools.log?.Print("Transport", "Received response for room that is not in room data");
                 transport.Remove(room);
+                return;
             }
 
             if (initializing)
@@ -2103,11 +2103,11 @@ namespace PeldevioDriverSIMPLSharp
         {
             // Remove invalid keys
             if (string.IsNullOrEmpty(room)) return;
-            // Unknown rooms fall through, so the roomData indexer below throws.
             if (!roomData.ContainsKey(room))
             {
                 Tools.log?.Print("Volume", "Received response for room that is not in room data");
                 volume.Remove(room);
+                return;
             }
 
             if (initializing)
@@ -2459,12 +2459,13 @@ namespace PeldevioDriverSIMPLSharp
         {
             Tools.log?.Print(string.Format("enabling={0} -- disabling={1}", enabling, disabling));
 
-            // Checked outside the lock, so two concurrent calls can both pass before either sets
-            // enabling.
+            // Checked outside the lock so a call made while another enable holds it returns at
+            // once, and again inside, so of two concurrent calls only the first goes on.
             if (enabling || disabling) return;
 
             lock (enableLock)
             {
+                if (enabling || disabling) return;
                 enabling = true;
                 SetDriverStatus(true);
 

@@ -293,6 +293,9 @@ namespace PeldevioDriverSIMPLSharp
 				Tools.log?.Print("Room <" + name + "> subscribing to non-listener updates");
 				ListenerEndpointsSubscribe(true);
 			}
+			// Re-evaluated for the new state without calling CheckIfTopologyIsReady; the topology
+			// update that changed the state checks the topology itself once every room is set.
+			ready = CheckIfRoomIsReady();
 			return true;
 		}
 

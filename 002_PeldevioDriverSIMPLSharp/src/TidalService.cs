@@ -135,16 +135,14 @@ namespace PeldevioDriverSIMPLSharp
                 if (CPHub.Tidal.IsModuleLinked(cpId))
                 {
 
-                    // The tabs tag is tested on its own, apart from the chain below. A tag that
-                    // matches none of browse, collection or search reaches the continue and skips
-                    // the all-sessions check.
+                    // A tag that matches none of tabs, browse, collection or search reaches the
+                    // continue and skips the all-sessions check.
                     if (CPHub.Tidal.GetTabsTag(cpId) == tag)
                     {
                         Tools.log?.PrintCP(cpId, tidal, string.Format("Received session id for tabs sesion: {0}", (string)sessionObj["session"]));
                         Tools.session.StoreSessionInfo(sessionObj);
                     }
-
-                    if (CPHub.Tidal.GetBrowseTag(cpId) == tag)
+                    else if (CPHub.Tidal.GetBrowseTag(cpId) == tag)
                     {
                         Tools.log?.PrintCP(cpId, tidal, string.Format("Received session id for main sesion: {0}", (string)sessionObj["session"]));
                         Tools.session.StoreSessionInfo(sessionObj);
@@ -311,9 +309,6 @@ namespace PeldevioDriverSIMPLSharp
                 return;
             }
             var newFavourite = !favourite;
-            // The new status is stored before the source switch, so it stays even when the switch
-            // below returns early for the browse active list.
-            CPHub.TidalActions.SetItemFavouriteStatus(cpId, newFavourite.Value);
 
             var source = CPHub.TidalActions.GetItemSource(cpId);
             var index = CPHub.TidalActions.GetItemIndex(cpId);
@@ -324,6 +319,7 @@ namespace PeldevioDriverSIMPLSharp
                 case "browse.activelist": Tools.log?.PrintCP(cpId, "Can't favourite/unfavourite the active list of browse"); return;
 
                 case "browse.listitem":
+                case "browse.listcollection":
                     CPHub.TidalBrowse.SetListItemFavouriteStatus(cpId, index, newFavourite.Value);
                     break;
 
@@ -342,8 +338,10 @@ namespace PeldevioDriverSIMPLSharp
                     break;
             }
 
-            // A source not named in the switch still sends the request; only its list entry is
-            // left unchanged.
+            // Stored after the switch, so the browse active list, which returns early, keeps its
+            // status. A source not named in the switch still sends the request; only its list
+            // entry is left unchanged.
+            CPHub.TidalActions.SetItemFavouriteStatus(cpId, newFavourite.Value);
             gwClient.MediaFavourite("crestron", Tools.MainId, itemId, newFavourite.Value);
         }
 
@@ -389,9 +387,11 @@ namespace PeldevioDriverSIMPLSharp
 
             ContainersReceived(cpId, count, children);
 
+            CPHub.TidalBrowse.SetPageLoading(cpId, false);
+
             // These tabs open their first container immediately, so the panel shows content
-            // without a second tap. BrowseContainerSelect sets the loading flag itself, and the
-            // flag is cleared below.
+            // without a second tap. BrowseContainerSelect sets the loading flag again, and its
+            // own response clears it.
             switch (parentClass)
             {
                 case "md.tidal.whatsnew":
@@ -401,8 +401,6 @@ namespace PeldevioDriverSIMPLSharp
                     BrowseContainerSelect(cpId, 0);
                     break;
             }
-
-            CPHub.TidalBrowse.SetPageLoading(cpId, false);
         }
 
         #endregion
@@ -422,9 +420,9 @@ namespace PeldevioDriverSIMPLSharp
             int index = (int)browseObj["data"]["index"];
             int count = (int)browseObj["data"]["count"];
 
-            // Reading children[0] assumes at least one child. A page of playlists is shown as
-            // collections whatever its parent class.
-            if (children[0]["class"].ToString() == "md.playlist.tidal")
+            // A page of playlists is shown as collections whatever its parent class; an empty page
+            // goes by its parent class.
+            if (count > 0 && children[0]["class"].ToString() == "md.playlist.tidal")
             {
                 // The total is written only while polling; otherwise the earlier total is kept.
                 if (CPHub.Tidal.IsPolling(cpId))
@@ -664,7 +662,10 @@ namespace PeldevioDriverSIMPLSharp
                 BrowseChangePage(cpId, prevPage, CPHub.TidalBrowse.GetMaxPage(cpId), -1);
             }
             else
+            {
                 Tools.log?.PrintCP(cpId, tidal, "First tidal page currently active. Can't go back a page");
+                CPHub.TidalBrowse.SetPageLoading(cpId, false);
+            }
         }
 
         public void BrowseNextPage(string cpId)
@@ -680,7 +681,10 @@ namespace PeldevioDriverSIMPLSharp
                 BrowseChangePage(cpId, currentPage, maxPage, 1);
             }
             else
+            {
                 Tools.log?.PrintCP(cpId, tidal, "Last tidal page currently active. Can't go forward a page");
+                CPHub.TidalBrowse.SetPageLoading(cpId, false);
+            }
         }
 
         /// <summary>
@@ -698,7 +702,7 @@ namespace PeldevioDriverSIMPLSharp
 
         /// <summary>
         /// Sets the loading flag when it returns true. The caller must then send a request whose
-        /// response clears that flag.
+        /// response clears that flag, or clear it itself.
         /// </summary>
         public bool BrowsePagingAvailable(string cpId)
         {
@@ -925,7 +929,10 @@ namespace PeldevioDriverSIMPLSharp
                 CollectionChangePage(cpId, prevPage, CPHub.TidalCollection.GetMaxPage(cpId), -1);
             }
             else
+            {
                 Tools.log?.PrintCP(cpId, tidal, "First tidal page currently active. Can't go back a page");
+                CPHub.TidalCollection.SetPageLoading(cpId, false);
+            }
 
         }
 
@@ -943,7 +950,10 @@ namespace PeldevioDriverSIMPLSharp
                 CollectionChangePage(cpId, currentPage, maxPage, 1);
             }
             else
+            {
                 Tools.log?.PrintCP(cpId, tidal, "Last tidal page currently active. Can't go forward a page");
+                CPHub.TidalCollection.SetPageLoading(cpId, false);
+            }
         }
 
         /// <summary>
@@ -1286,7 +1296,10 @@ namespace PeldevioDriverSIMPLSharp
                 SearchChangePage(cpId, prevPage, CPHub.TidalSearch.GetMaxPage(cpId), -1);
             }
             else
+            {
                 Tools.log?.PrintCP(cpId, tidal, "First tidal page currently active. Can't go back a page");
+                CPHub.TidalSearch.SetPageLoading(cpId, false);
+            }
 
         }
 
@@ -1303,7 +1316,10 @@ namespace PeldevioDriverSIMPLSharp
                 SearchChangePage(cpId, currentPage, maxPage, 1);
             }
             else
+            {
                 Tools.log?.PrintCP(cpId, tidal, "Last tidal page currently active. Can't go forward a page");
+                CPHub.TidalSearch.SetPageLoading(cpId, false);
+            }
         }
 
         /// <summary>
