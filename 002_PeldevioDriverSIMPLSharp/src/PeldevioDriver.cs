@@ -1691,9 +1691,11 @@ namespace PeldevioDriverSIMPLSharp
             Task.Factory.StartNew(() =>
             {
                 // Cancellation signals success; a ten-second timeout without cancellation is
-                // treated as a failed load.
+                // treated as a failed load. Either way the wait is over, so the next topology may
+                // go ahead.
                 if (ct.WaitHandle.WaitOne(10000)) // If canceled within 10 seconds
                 {
+                    topologyMutex.Release();
                     Tools.log?.PrintRaw("==========================================================================");
                     Tools.log?.Print("All rooms ready!");
                     Tools.log?.PrintRaw("==========================================================================");
@@ -1757,13 +1759,11 @@ namespace PeldevioDriverSIMPLSharp
                     Tools.log?.PrintRaw("==========================================================================");
 
                     startupTimeout.Cancel();
-
-                    topologyMutex.Release();
                 }
                 else
                 {
-                    ErrorOccurred(DRIVER_ERROR_CODES.LOADING_TOPOLOGY_FAILED_ERROR);
                     topologyMutex.Release();
+                    ErrorOccurred(DRIVER_ERROR_CODES.LOADING_TOPOLOGY_FAILED_ERROR);
                 }
             });
         }
