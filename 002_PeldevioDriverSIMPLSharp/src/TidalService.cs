@@ -387,11 +387,9 @@ namespace PeldevioDriverSIMPLSharp
 
             ContainersReceived(cpId, count, children);
 
-            CPHub.TidalBrowse.SetPageLoading(cpId, false);
-
             // These tabs open their first container immediately, so the panel shows content
-            // without a second tap. BrowseContainerSelect sets the loading flag again, and its
-            // own response clears it.
+            // without a second tap. BrowseContainerSelect sets the loading flag itself, and the
+            // flag is cleared below.
             switch (parentClass)
             {
                 case "md.tidal.whatsnew":
@@ -401,6 +399,8 @@ namespace PeldevioDriverSIMPLSharp
                     BrowseContainerSelect(cpId, 0);
                     break;
             }
+
+            CPHub.TidalBrowse.SetPageLoading(cpId, false);
         }
 
         #endregion
