@@ -101,7 +101,7 @@ namespace Crestron.PeldevioAPI
             this.log?.Print("Attempted to enabled UDP server >> enable status: " + enableStatus.ToString());
             if (enableStatus == SocketErrorCodes.SOCKET_OK)
             {
-                SocketErrorCodes receiveStatus = this.udpServer.ReceiveDataAsync(this.DiscoveryRecieveCallback);
+                SocketErrorCodes receiveStatus = this.udpServer.ReceiveDataAsync(this.DiscoveryReceiveCallback);
 
                 // Any status other than already-listening is treated as a receive failure.
                 if (receiveStatus == SocketErrorCodes.SOCKET_ALREADY_LISTENING)
@@ -135,7 +135,7 @@ namespace Crestron.PeldevioAPI
                     multicastSendTimeout++;
 
                 int awaitResponseSeconds = multicastSendTimeout * 10;
-                this.log?.Print("Sending discovery multicast messages (on-device gateway service only), next multicast message in " + (multicastSendTimeout * 10) + " seconds");
+                this.log?.Print("Sending discovery multicast messages (on-device gateway service only), next multicast message in " + awaitResponseSeconds + " seconds");
                 this.udpServer.SendData(multicastMessage, multicastMessage.Length, multicastEndpoint);
                 this.AwaitDiscoveryResponse(awaitResponseSeconds);
             }
@@ -162,7 +162,7 @@ namespace Crestron.PeldevioAPI
         /// Runs on a socket thread; it writes gatewayIP, which the polling loop in Begin reads to
         /// finish.
         /// </summary>
-        private void DiscoveryRecieveCallback(UDPServer udpServer, int numberOfBytesReceived)
+        private void DiscoveryReceiveCallback(UDPServer udpServer, int numberOfBytesReceived)
         {
             if (this.discovering == false || numberOfBytesReceived == 0)
                 return;
@@ -187,7 +187,7 @@ namespace Crestron.PeldevioAPI
             {
                 this.log?.Print("Incorrect discovery response, discarding");
                 // Each receive takes one datagram, so the next one is asked for here.
-                udpServer.ReceiveDataAsync(this.DiscoveryRecieveCallback);
+                udpServer.ReceiveDataAsync(this.DiscoveryReceiveCallback);
             }
         }
 
@@ -313,7 +313,7 @@ namespace Crestron.PeldevioAPI
             int port;
             try
             {
-                port = int.Parse(portString); ;
+                port = int.Parse(portString);
             }
             catch
             {

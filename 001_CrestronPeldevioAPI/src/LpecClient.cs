@@ -138,7 +138,7 @@ namespace Crestron.PeldevioAPI
         /// </summary>
         public void Send(string message)
         {
-            if (message.Length > 256)
+            if (message.Length > LpecClient.bufferSize)
             {
                 this.log?.Print("Maximum string length for LPEC commands exceeded. Ignoring send request");
                 return;

@@ -48,7 +48,7 @@ namespace Crestron.PeldevioAPI
             {
                 return states[roomName]["data"]["pin_list"][pinNumber]["id"].ToString();
             }
-            catch (NullReferenceException e)
+            catch (NullReferenceException)
             {
                 return "";
             }
@@ -65,7 +65,7 @@ namespace Crestron.PeldevioAPI
             {
                 return states[roomName]["data"]["pin_list"][pinNumber]["name"].ToString();
             }
-            catch (NullReferenceException e)
+            catch (NullReferenceException)
             {
                 return "";
             }
@@ -82,7 +82,7 @@ namespace Crestron.PeldevioAPI
             {
                 return states[roomName]["data"]["pin_list"][pinNumber]["art_uri"].ToString();
             }
-            catch (NullReferenceException e)
+            catch (NullReferenceException)
             {
                 return "";
             }

@@ -75,7 +75,7 @@ namespace Crestron.PeldevioAPI
             {
                 return states[roomName]["data"]["duration"].Value<int>();
             }
-            catch (ArgumentNullException e)
+            catch (ArgumentNullException)
             {
                 return 0;
             }

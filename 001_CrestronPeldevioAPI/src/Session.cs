@@ -88,8 +88,7 @@ namespace Crestron.PeldevioAPI
         {
             try
             {
-                var v = this.sessionStore.ElementAt(index);
-                return v.Key;
+                return this.sessionStore.ElementAt(index).Key;
             }
             catch (Exception e)
             {

@@ -89,8 +89,7 @@ namespace Crestron.PeldevioAPI
                         zones.Add(z);
                     }
 
-                    string n = r.name;
-                    this.kustomStreams.Add(n, zones);
+                    this.kustomStreams.Add(r.name, zones);
                 }
             }
 
