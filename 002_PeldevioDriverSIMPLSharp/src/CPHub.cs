@@ -1106,9 +1106,9 @@ namespace PeldevioDriverSIMPLSharp
 				TidalModules[cpId].Active = active;
 			}
 			// ServiceId functions
-			public static void ServiceInitialize(string cpId, string airableServiceId)
+			public static void ServiceInitialize(string cpId, string tidalServiceId)
 			{
-				TidalModules[cpId].Initialize(airableServiceId);
+				TidalModules[cpId].Initialize(tidalServiceId);
 			}
 			public static string GetServiceId(string cpId)
 			{

@@ -1234,7 +1234,7 @@ namespace PeldevioDriverSIMPLSharp
             "Playlist", "Spotify"
         };
 
-        void ShuffleRepeateUpdate(string cpId)
+        void ShuffleRepeatUpdate(string cpId)
         {
             var room = CPHub.GetSelectedRoom(cpId);
             var type = CPHub.GetSelectedSourceType(cpId);
@@ -1963,7 +1963,7 @@ namespace PeldevioDriverSIMPLSharp
                 CPHub.SetPlayPauseAvailable(cpId, false);
                 CPHub.SetSkipAvailable(cpId, false);
                 CPHub.SetMetadataVisible(cpId, true);
-                ShuffleRepeateUpdate(cpId);
+                ShuffleRepeatUpdate(cpId);
                 return;
             }
 
@@ -2016,7 +2016,7 @@ namespace PeldevioDriverSIMPLSharp
                 return;
             }
 
-            ShuffleRepeateUpdate(cpId);
+            ShuffleRepeatUpdate(cpId);
         }
 
         /// <summary>

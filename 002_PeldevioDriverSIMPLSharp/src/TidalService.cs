@@ -289,9 +289,9 @@ namespace PeldevioDriverSIMPLSharp
         /// </summary>
         public void ActionsPlay(string cpId, string queue)
         {
-            var roomId = "crestron";
-            var roomSession = Tools.session.GetId(roomId);
-            gwClient.RoomSelect(roomId, roomSession, CPHub.GetSelectedRoom(cpId), CPHub.TidalActions.GetItemId(cpId), queue);
+            var tag = "crestron";
+            var session = Tools.session.GetId(tag);
+            gwClient.RoomSelect(tag, session, CPHub.GetSelectedRoom(cpId), CPHub.TidalActions.GetItemId(cpId), queue);
         }
 
         /// <summary>
@@ -351,8 +351,8 @@ namespace PeldevioDriverSIMPLSharp
         public void ActionsSetToPin(string cpId, int pinIndex)
         {
             var trackId = CPHub.TidalActions.GetItemId(cpId);
-            var roomId = CPHub.GetSelectedRoom(cpId);
-            gwClient.SetPin("crestron", Tools.MainId, roomId, pinIndex + 1, trackId);
+            var room = CPHub.GetSelectedRoom(cpId);
+            gwClient.SetPin("crestron", Tools.MainId, room, pinIndex + 1, trackId);
         }
 
         #endregion
@@ -738,10 +738,10 @@ namespace PeldevioDriverSIMPLSharp
         public void BrowseListItemSelect(string cpId, int itemIndex)
         {
             var itemId = CPHub.TidalBrowse.GetListItemId(cpId, itemIndex);
-            var roomId = "crestron";
-            var roomSession = Tools.session.GetId(roomId);
+            var tag = "crestron";
+            var session = Tools.session.GetId(tag);
             var selectedRoom = CPHub.GetSelectedRoom(cpId);
-            gwClient.RoomSelect(roomId, roomSession, selectedRoom, itemId, "now");
+            gwClient.RoomSelect(tag, session, selectedRoom, itemId, "now");
         }
         
         /// <summary>
@@ -883,16 +883,16 @@ namespace PeldevioDriverSIMPLSharp
             CPHub.TidalCollection.SetPageSize(cpId, count);
             for (int i = 0; i < count; i++)
             {
-                var artist = items[i];
-                string strArtist = "";
+                var album = items[i];
+                string strAlbum = "";
                 string strArtworkUri = "";
-                if (artist["name"] != null)
-                    strArtist = (string)artist["name"];
-                if (artist["art_uri"] != null)
-                    strArtworkUri = (string)artist["art_uri"];
+                if (album["name"] != null)
+                    strAlbum = (string)album["name"];
+                if (album["art_uri"] != null)
+                    strArtworkUri = (string)album["art_uri"];
 
-                CPHub.TidalCollection.SetListItem(cpId, (string)artist["id"], (string)artist["class"],
-                    strArtist, "", "", strArtworkUri, false, (index % 20) + i);
+                CPHub.TidalCollection.SetListItem(cpId, (string)album["id"], (string)album["class"],
+                    strAlbum, "", "", strArtworkUri, false, (index % 20) + i);
             }
             CPHub.TidalCollection.SetActiveActionsAvailable(cpId, true);
             Tools.log?.PrintCP(cpId, tidal, "Finished setting received tidal collection of albums");
@@ -907,10 +907,10 @@ namespace PeldevioDriverSIMPLSharp
 
         public void CollectionActivePlay(string cpId, string queue)
         {
-            var roomId = "crestron";
-            var roomSession = Tools.session.GetId(roomId);
+            var tag = "crestron";
+            var session = Tools.session.GetId(tag);
 
-            gwClient.RoomSelect(roomId, roomSession, CPHub.GetSelectedRoom(cpId), CPHub.TidalCollection.GetActiveId(cpId), queue);
+            gwClient.RoomSelect(tag, session, CPHub.GetSelectedRoom(cpId), CPHub.TidalCollection.GetActiveId(cpId), queue);
         }
 
         #endregion
@@ -1024,9 +1024,9 @@ namespace PeldevioDriverSIMPLSharp
             }
             else
             {
-                var roomId = "crestron";
-                var roomSession = Tools.session.GetId(roomId);
-                gwClient.RoomSelect(roomId, roomSession, CPHub.GetSelectedRoom(cpId), CPHub.TidalCollection.GetListItemId(cpId, collectionIndex), "now");
+                var tag = "crestron";
+                var session = Tools.session.GetId(tag);
+                gwClient.RoomSelect(tag, session, CPHub.GetSelectedRoom(cpId), CPHub.TidalCollection.GetListItemId(cpId, collectionIndex), "now");
             }
         }
 
@@ -1360,10 +1360,10 @@ namespace PeldevioDriverSIMPLSharp
         public void SearchListItemSelect(string cpId, int itemIndex)
         {
             var itemId = CPHub.TidalSearch.GetListItemId(cpId, itemIndex);
-            var roomId = "crestron";
-            var roomSession = Tools.session.GetId(roomId);
+            var tag = "crestron";
+            var session = Tools.session.GetId(tag);
             var selectedRoom = CPHub.GetSelectedRoom(cpId);
-            gwClient.RoomSelect(roomId, roomSession, selectedRoom, itemId, "now");
+            gwClient.RoomSelect(tag, session, selectedRoom, itemId, "now");
         }
 
         public void SearchListCollectionSelect(string cpId, int collectionIndex)
