@@ -35,7 +35,7 @@ namespace PeldevioDriverSIMPLSharp
             string tag = CPHub.Airable.GetBrowseTag(cpId);
             string reqId = Tools.session.GetId(tag);
             // Send browse media request to gateway
-            gwClient.MediaBrowse(tag, reqId, CPHub.Airable.GetServiceId(cpId), 0, 20);
+            gwClient.MediaBrowse(tag, reqId, CPHub.Airable.GetServiceId(cpId), 0, CPHub.Airable.MaxLines);
         }
 
 		/// <summary>
@@ -203,7 +203,7 @@ namespace PeldevioDriverSIMPLSharp
                     HttpUtility.HtmlEncode(desc), artUri, favStatus, 
 					// Index is calculated as such as Airable provides a paging 
 					// mechanism to allow for large list browsing
-					(index % 20) + i);
+					(index % CPHub.Airable.MaxLines) + i);
 				// Start from 0 and progressively increase page size for items 
 				// set
 				CPHub.AirableBrowse.SetPageSize(cpId, i + 1);
@@ -370,9 +370,9 @@ namespace PeldevioDriverSIMPLSharp
 
 			// Set starting index value of request depending on page to load
 			// 20 items are loaded at a time
-			int startingIndex = page * 20;
+			int startingIndex = page * CPHub.Airable.MaxLines;
 			// Send browse media request to gateway
-			gwClient.MediaBrowse(tag, reqId, containerId, startingIndex, 20);
+			gwClient.MediaBrowse(tag, reqId, containerId, startingIndex, CPHub.Airable.MaxLines);
 		}
 
 		/// <summary>
@@ -413,7 +413,7 @@ namespace PeldevioDriverSIMPLSharp
 				CPHub.AirableBrowse.ListInitialize(cpId, id);
 
 				// Request browse of child items
-				gwClient.MediaBrowse(tag, reqId, id, 0, 20);
+				gwClient.MediaBrowse(tag, reqId, id, 0, CPHub.Airable.MaxLines);
 			}
 			else
 			{
@@ -767,7 +767,7 @@ namespace PeldevioDriverSIMPLSharp
 
             // Request search of child items
             gwClient.MediaMatch(tag, reqId, serviceId, "audio.stations", searchArg, 
-            0, 20);
+            0, CPHub.Airable.MaxLines);
         }
 
         public void SearchSelect(string cpId, int searchIndex)
@@ -797,7 +797,7 @@ namespace PeldevioDriverSIMPLSharp
 				CPHub.AirableSearch.ResultsInitialize(cpId);
 
 				// Request browse of child items
-				gwClient.MediaBrowse(tag, reqId, id, 0, 20);
+				gwClient.MediaBrowse(tag, reqId, id, 0, CPHub.Airable.MaxLines);
 			}
 			else if(@class == "md.station.airable")
 			{

@@ -703,7 +703,7 @@ namespace PeldevioDriverSIMPLSharp
 			}
 			public static void UnhighlightContainers(string cpId)
 			{
-				for (int i = 0; i < 20; i++)
+				for (int i = 0; i < Airable.MaxLines; i++)
 				{
 					SetContainerSelected(cpId, false, i);
 				}

@@ -1031,7 +1031,7 @@ namespace PeldevioDriverSIMPLSharp
                 var duration = seek.GetDuration(room);
                 var remaining = duration - elapsed;
                 // A zero duration, as at a track's start, shows no progress.
-                p = duration > 0 ? (int)((float)elapsed / (float)duration * 255f) : 0;
+                p = duration > 0 ? (int)((float)elapsed / duration * 255f) : 0;
 
                 var te = TimeSpan.FromSeconds(elapsed);
                 var tr = TimeSpan.FromSeconds(remaining);
@@ -1651,7 +1651,6 @@ namespace PeldevioDriverSIMPLSharp
                 if (!roomData.ContainsKey(roomName))
                 {
                     // Only add if not already in room data, room order may change but UDNs wont
-                    topology.GetLocation(roomName);
                     bool isKustomZone = topology.IsRoomKustomZone(roomName);
                     roomData.Add(roomName, new RoomData(gwClient, roomName, isListener, isKustomZone, CheckIfTopologyReady));
                 }

@@ -523,7 +523,7 @@ namespace PeldevioDriverSIMPLSharp
                 // The slot is the offset within the page. Requests start at page*20, so index % 20
                 // is 0; index 40 with i = 3 gives slot 3.
                 CPHub.TidalBrowse.SetListCollection(cpId, (string)item["id"], (string)item["class"],
-                    HttpUtility.HtmlEncode((string)item["name"]), HttpUtility.HtmlEncode(strArtist), strArtworkUri, favourite, (index % 20) + i);
+                    HttpUtility.HtmlEncode((string)item["name"]), HttpUtility.HtmlEncode(strArtist), strArtworkUri, favourite, (index % CPHub.Tidal.MaxLines) + i);
             }
 
             CPHub.TidalBrowse.SetActiveActionsAvailable(cpId, true);
@@ -556,7 +556,7 @@ namespace PeldevioDriverSIMPLSharp
                     {
                         artists.Add(artist.ToString());
                     }
-                    strArtist = string.Join(",", artists); ;
+                    strArtist = string.Join(",", artists);
                 }
                 if (item["album"] != null)
                     strAlbum = (string)item["album"];
@@ -565,7 +565,7 @@ namespace PeldevioDriverSIMPLSharp
 
                 CPHub.TidalBrowse.SetListItem(cpId, (string)item["id"], (string)item["class"],
                     HttpUtility.HtmlEncode((string)item["name"]), HttpUtility.HtmlEncode(strArtist),
-                    HttpUtility.HtmlEncode(strAlbum), strArtworkUri, favourite, (index % 20) + i);
+                    HttpUtility.HtmlEncode(strAlbum), strArtworkUri, favourite, (index % CPHub.Tidal.MaxLines) + i);
             }
 
             CPHub.TidalBrowse.SetActiveActionsAvailable(cpId, true);
@@ -601,7 +601,7 @@ namespace PeldevioDriverSIMPLSharp
                 CPHub.TidalBrowse.SetActiveTabName(cpId, prevContainer.Name);
                 var tag = CPHub.Tidal.GetBrowseTag(cpId);
                 var session = Tools.session.GetId(tag);
-                gwClient.MediaList(tag, session, prevContainer.Id, TabClasses[prevContainer.Class], 0, 20);
+                gwClient.MediaList(tag, session, prevContainer.Id, TabClasses[prevContainer.Class], 0, CPHub.Tidal.MaxLines);
             }
             else
             {
@@ -731,8 +731,8 @@ namespace PeldevioDriverSIMPLSharp
             CPHub.TidalBrowse.ListClear(cpId);
             var tag = CPHub.Tidal.GetBrowseTag(cpId);
             var session = Tools.session.GetId(tag);
-            int index = (page * 20);
-            gwClient.MediaBrowse(tag, session, containerId, index, 20);
+            int index = (page * CPHub.Tidal.MaxLines);
+            gwClient.MediaBrowse(tag, session, containerId, index, CPHub.Tidal.MaxLines);
         }
 
         public void BrowseListItemSelect(string cpId, int itemIndex)
@@ -763,7 +763,7 @@ namespace PeldevioDriverSIMPLSharp
 
             var tag = CPHub.Tidal.GetCollectionTag(cpId);
             var session = Tools.session.GetId(tag);
-            gwClient.MediaBrowse(tag, session, id, 0, 20);
+            gwClient.MediaBrowse(tag, session, id, 0, CPHub.Tidal.MaxLines);
         }
 
         #region BrowseCollection
@@ -833,7 +833,7 @@ namespace PeldevioDriverSIMPLSharp
                     {
                         artists.Add(artist.ToString());
                     }
-                    strArtist = string.Join(",", artists); ;
+                    strArtist = string.Join(",", artists);
                 }
                 if (item["album"] != null)
                     strAlbum = (string)item["album"];
@@ -842,7 +842,7 @@ namespace PeldevioDriverSIMPLSharp
 
                 CPHub.TidalCollection.SetListItem(cpId, (string)item["id"], (string)item["class"],
                     HttpUtility.HtmlEncode((string)item["name"]), HttpUtility.HtmlEncode(strArtist),
-                    HttpUtility.HtmlEncode(strAlbum), strArtworkUri, favourite, (index % 20) + i);
+                    HttpUtility.HtmlEncode(strAlbum), strArtworkUri, favourite, (index % CPHub.Tidal.MaxLines) + i);
             }
             CPHub.TidalCollection.SetActiveActionsAvailable(cpId, true);
             Tools.log?.PrintCP(cpId, tidal, "Finished setting received tidal collection");
@@ -867,7 +867,7 @@ namespace PeldevioDriverSIMPLSharp
                     strArtist = "Top Tracks";
 
                 CPHub.TidalCollection.SetListItem(cpId, (string)artist["id"], (string)artist["class"],
-                    strArtist, "", "", "", false, (index % 20) + i);
+                    strArtist, "", "", "", false, (index % CPHub.Tidal.MaxLines) + i);
             }
             CPHub.TidalCollection.SetActiveActionsAvailable(cpId, true);
             Tools.log?.PrintCP(cpId, tidal, "Finished setting received tidal collection");
@@ -892,7 +892,7 @@ namespace PeldevioDriverSIMPLSharp
                     strArtworkUri = (string)album["art_uri"];
 
                 CPHub.TidalCollection.SetListItem(cpId, (string)album["id"], (string)album["class"],
-                    strAlbum, "", "", strArtworkUri, false, (index % 20) + i);
+                    strAlbum, "", "", strArtworkUri, false, (index % CPHub.Tidal.MaxLines) + i);
             }
             CPHub.TidalCollection.SetActiveActionsAvailable(cpId, true);
             Tools.log?.PrintCP(cpId, tidal, "Finished setting received tidal collection of albums");
@@ -967,10 +967,10 @@ namespace PeldevioDriverSIMPLSharp
             CPHub.TidalCollection.SetPrevPageAvailable(cpId, currentPage > 0);
             CPHub.TidalCollection.SetNextPageAvailable(cpId, currentPage < maxPage);
             var activeId = CPHub.TidalCollection.GetActiveId(cpId);
-            var index = (currentPage * 20);
+            var index = (currentPage * CPHub.Tidal.MaxLines);
             var tag = CPHub.Tidal.GetCollectionTag(cpId);
             var session = Tools.session.GetId(tag);
-            gwClient.MediaBrowse(tag, session, activeId, index, 20);
+            gwClient.MediaBrowse(tag, session, activeId, index, CPHub.Tidal.MaxLines);
         }
 
         /// <summary>
@@ -1006,21 +1006,21 @@ namespace PeldevioDriverSIMPLSharp
                 var id = CPHub.TidalCollection.GetListItemId(cpId, collectionIndex);
                 var tag = CPHub.Tidal.GetCollectionTag(cpId);
                 var session = Tools.session.GetId(tag);
-                gwClient.MediaBrowse(tag, session, id, 0, 20);
+                gwClient.MediaBrowse(tag, session, id, 0, CPHub.Tidal.MaxLines);
             }
             else if (itemClass == "md.container.tidal.album")
             {
                 var id = CPHub.TidalCollection.GetListItemId(cpId, collectionIndex);
                 var tag = CPHub.Tidal.GetCollectionTag(cpId);
                 var session = Tools.session.GetId(tag);
-                gwClient.MediaBrowse(tag, session, id, 0, 20);
+                gwClient.MediaBrowse(tag, session, id, 0, CPHub.Tidal.MaxLines);
             }
             else if (itemClass == "md.album.tidal")
             {
                 var id = CPHub.TidalCollection.GetListItemId(cpId, collectionIndex);
                 var tag = CPHub.Tidal.GetCollectionTag(cpId);
                 var session = Tools.session.GetId(tag);
-                gwClient.MediaBrowse(tag, session, id, 0, 20);
+                gwClient.MediaBrowse(tag, session, id, 0, CPHub.Tidal.MaxLines);
             }
             else
             {
@@ -1131,7 +1131,7 @@ namespace PeldevioDriverSIMPLSharp
                     {
                         artists.Add(artist.ToString());
                     }
-                    strArtist = string.Join(",", artists); ;
+                    strArtist = string.Join(",", artists);
                 }
                 if (item["album"] != null)
                     strAlbum = (string)item["album"];
@@ -1281,7 +1281,7 @@ namespace PeldevioDriverSIMPLSharp
             var serviceId = CPHub.Tidal.GetServiceId(cpId);
             var tag = CPHub.Tidal.GetSearchTag(cpId);
             var session = Tools.session.GetId(tag);
-            gwClient.MediaMatch(tag, session, serviceId, searchClass, searchArg, 0, 20);
+            gwClient.MediaMatch(tag, session, serviceId, searchClass, searchArg, 0, CPHub.Tidal.MaxLines);
         }
 
         public void SearchPrevPage(string cpId)
@@ -1335,8 +1335,8 @@ namespace PeldevioDriverSIMPLSharp
             CPHub.TidalSearch.ListClear(cpId);
             var tag = CPHub.Tidal.GetSearchTag(cpId);
             var session = Tools.session.GetId(tag);
-            var index = (currentPage * 20);
-            gwClient.MediaMatch(tag, session, CPHub.Tidal.GetServiceId(cpId), CPHub.TidalSearch.GetActiveSearchType(cpId), CPHub.TidalSearch.GetActiveSearch(cpId), index, 20);
+            var index = (currentPage * CPHub.Tidal.MaxLines);
+            gwClient.MediaMatch(tag, session, CPHub.Tidal.GetServiceId(cpId), CPHub.TidalSearch.GetActiveSearchType(cpId), CPHub.TidalSearch.GetActiveSearch(cpId), index, CPHub.Tidal.MaxLines);
         }
 
         /// <summary>
@@ -1379,7 +1379,7 @@ namespace PeldevioDriverSIMPLSharp
 
             var tag = CPHub.Tidal.GetCollectionTag(cpId);
             var session = Tools.session.GetId(tag);
-            gwClient.MediaBrowse(tag, session, id, 0, 20);
+            gwClient.MediaBrowse(tag, session, id, 0, CPHub.Tidal.MaxLines);
         }
         #endregion
 
@@ -1395,7 +1395,7 @@ namespace PeldevioDriverSIMPLSharp
             Tools.log?.PrintCP(cpId, tidal, "Loading tidal tabs to control point...");
             var tabsTag = CPHub.Tidal.GetTabsTag(cpId);
             var tabsSession = Tools.session.GetId(tabsTag);
-            gwClient.MediaBrowse(tabsTag, tabsSession, CPHub.Tidal.GetServiceId(cpId), 0, 20);
+            gwClient.MediaBrowse(tabsTag, tabsSession, CPHub.Tidal.GetServiceId(cpId), 0, CPHub.Tidal.MaxLines);
         }
 
         public void BrowseTabsReceived(string cpId, JObject browseObj)
@@ -1441,7 +1441,7 @@ namespace PeldevioDriverSIMPLSharp
 
             var tag = CPHub.Tidal.GetBrowseTag(cpId);
             var session = Tools.session.GetId(tag);
-            gwClient.MediaList(tag, session, tabId, tabClass, 0, 20);
+            gwClient.MediaList(tag, session, tabId, tabClass, 0, CPHub.Tidal.MaxLines);
         }
 
         /// <summary>
